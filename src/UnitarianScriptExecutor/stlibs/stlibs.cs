@@ -1,0 +1,6 @@
+namespace stlibs
+{
+    public class stlibs
+    {
+    }
+}
