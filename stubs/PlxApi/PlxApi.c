@@ -12,6 +12,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/mman.h>
 #include <sys/stat.h>
 #include <unistd.h>
 
@@ -20,6 +21,7 @@
 #define ApiInvalidDeviceInfo     0x206
 #define ApiInvalidOffset         0x208
 #define ApiInvalidIndex          0x20D
+#define ApiInsufficientResources 0x213
 
 #define VALID_TAG 0x44564C50u
 
@@ -195,4 +197,28 @@ uint32_t PlxPci_PciBarSpaceRead(PLX_DEVICE_OBJECT *device, uint8_t bar, uint32_t
         status = ApiNoActiveDriver;
     close(fd);
     return status;
+}
+
+/* Maps the BAR's resource file read-only below 4 GB and writes its 32-bit address where buffers[0] points. */
+uint32_t PlxPci_PciBarMap(PLX_DEVICE_OBJECT *device, uint8_t bar, void **buffers)
+{
+    static uintptr_t hint = 0x40000000;
+    int fd;
+    uint32_t status = open_bar(device, bar, &fd);
+    if (status != ApiSuccess)
+        return status;
+
+    size_t size = device->PciBar[bar].Size;
+    long page = sysconf(_SC_PAGESIZE);
+    void *address = mmap((void *)hint, size, PROT_READ, MAP_SHARED, fd, 0);
+    hint += (size / page + 2) * page;
+    close(fd);
+    if (address == MAP_FAILED)
+        return ApiInsufficientResources;
+    if ((uintptr_t)address >= 0x100000000ull) {
+        munmap(address, size);
+        return ApiInsufficientResources;
+    }
+    *(uint32_t *)buffers[0] = (uint32_t)(uintptr_t)address;
+    return ApiSuccess;
 }

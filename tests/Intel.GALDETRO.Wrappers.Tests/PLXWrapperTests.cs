@@ -70,6 +70,22 @@ namespace Intel.GALDETRO.Wrappers.Tests
         }
 
         [Fact]
+        public void BarMapHandsBackAnAddressOfTheBarBytesAndFailsForAnUnusedBar()
+        {
+            var device = Open(2);
+            var resource0 = File.ReadAllBytes(Path.Combine(Bus, "0000:02:00.0", "resource0"));
+
+            uint address = 0;
+            Assert.True(plx.PlxPciPciBarMap(device, ref address, 0));
+            Assert.NotEqual(0u, address);
+            var mapped = new byte[resource0.Length];
+            Marshal.Copy((IntPtr)address, mapped, 0, mapped.Length);
+            Assert.Equal(resource0, mapped);
+
+            Assert.False(plx.PlxPciPciBarMap(device, ref address, 1));
+        }
+
+        [Fact]
         public void CloseSucceedsForAnOpenedDeviceOnly()
         {
             Assert.True(plx.PlxPciDeviceClose(Open(1)));

@@ -354,6 +354,7 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
                     return false;
 
                 Marshal.Copy(ptr[0], loc_buffer, 0, loc_buffer.Length);
+                virtualAddress = BitConverter.ToUInt32(loc_buffer, 0);
 
                 return true;
             }
