@@ -84,6 +84,14 @@ static void device_path(char *path, size_t size, const PLX_DEVICE_KEY *key, cons
     snprintf(path, size, "%s/0000:%02x:%02x.%x/%s", bus_folder(), key->bus, key->slot, key->function, file);
 }
 
+/* Path of the resource file that holds BAR bar of the device. */
+static void bar_path(char *path, size_t size, const PLX_DEVICE_KEY *key, int bar)
+{
+    char file[16];
+    snprintf(file, sizeof file, "resource%d", bar);
+    device_path(path, size, key, file);
+}
+
 static unsigned long read_id(const PLX_DEVICE_KEY *key, const char *file)
 {
     char path[4096], text[32] = "";
@@ -152,10 +160,9 @@ uint32_t PlxPci_DeviceOpen(PLX_DEVICE_KEY *key, PLX_DEVICE_OBJECT *device)
 
     device->key = found;
     for (int i = 0; i < 6; i++) {
-        char path[4096], file[16];
+        char path[4096];
         struct stat st;
-        snprintf(file, sizeof file, "resource%d", i);
-        device_path(path, sizeof path, &found, file);
+        bar_path(path, sizeof path, &found, i);
         device->PciBar[i].Size = stat(path, &st) == 0 ? (uint64_t)st.st_size : 0;
     }
     device->IsValidTag = VALID_TAG;
@@ -175,9 +182,8 @@ static uint32_t open_bar(const PLX_DEVICE_OBJECT *device, uint8_t bar, int *fd)
     if (bar >= 6 || device->PciBar[bar].Size == 0)
         return ApiInvalidIndex;
 
-    char path[4096], file[16];
-    snprintf(file, sizeof file, "resource%d", bar);
-    device_path(path, sizeof path, &device->key, file);
+    char path[4096];
+    bar_path(path, sizeof path, &device->key, bar);
     *fd = open(path, O_RDONLY);
     return *fd < 0 ? ApiNoActiveDriver : ApiSuccess;
 }
