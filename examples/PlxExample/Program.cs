@@ -22,11 +22,11 @@ for (byte n = 0; plx.PlxPciDeviceFind(ref key, n); n++)
     bool read = plx.PlxPciPciBarSpaceRead(device, ref bytes, 0, 0, 16, ACCESS_TYPE.BitSize8, false);
     Console.WriteLine($"  read BAR0: {read} {(read ? BitConverter.ToString(bytes) : "")}");
 
-    uint address = 0;
+    ulong address = 0;
     bool mapped = plx.PlxPciPciBarMap(device, ref address, 0);
     var head = new byte[4];
     if (mapped)
-        Marshal.Copy((IntPtr)address, head, 0, head.Length);
+        Marshal.Copy((IntPtr)(long)address, head, 0, head.Length);
     Console.WriteLine($"  map BAR0: {mapped} 0x{address:x8} {(mapped ? BitConverter.ToString(head) : "")}");
 
     Console.WriteLine($"  close: {plx.PlxPciDeviceClose(device)}");

@@ -11,6 +11,7 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -20,6 +21,7 @@
 #define ApiInvalidDeviceInfo     0x206
 #define ApiInvalidOffset         0x208
 #define ApiInvalidIndex          0x20D
+#define ApiInvalidHandle         0x210
 #define ApiInsufficientResources 0x213
 
 #define VALID_TAG 0x44564C50u
@@ -64,7 +66,7 @@ typedef struct {
 typedef struct {
     uint32_t IsValidTag;
     PLX_DEVICE_KEY key;
-    int32_t hDevice;
+    void *hDevice;
     PLX_PCI_BAR_PROP PciBar[6];
     uint64_t PciBarVa[6];
     uint8_t BarMapRef[6];
@@ -84,12 +86,23 @@ static void device_path(char *path, size_t size, const PLX_DEVICE_KEY *key, cons
     snprintf(path, size, "%s/0000:%02x:%02x.%x/%s", bus_folder(), key->bus, key->slot, key->function, file);
 }
 
-/* Path of the resource file that holds BAR bar of the device. */
-static void bar_path(char *path, size_t size, const PLX_DEVICE_KEY *key, int bar)
+/* Path of the resource file that holds BAR bar of the device in folder. */
+static void bar_path(char *path, size_t size, const char *folder, int bar)
 {
-    char file[16];
-    snprintf(file, sizeof file, "resource%d", bar);
-    device_path(path, size, key, file);
+    snprintf(path, size, "%sresource%d", folder, bar);
+}
+
+/* The driver's open devices, each the folder of one; a device's handle is the address of its entry. */
+static char *opened[64];
+
+/* The entry that an opened device object's handle names, or NULL where it names none. */
+static char **handle_of(const PLX_DEVICE_OBJECT *device)
+{
+    uintptr_t handle = (uintptr_t)device->hDevice, first = (uintptr_t)opened;
+    if (device->IsValidTag != VALID_TAG || handle < first || handle >= first + sizeof opened ||
+        (handle - first) % sizeof *opened || !*(char **)handle)
+        return NULL;
+    return (char **)handle;
 }
 
 static unsigned long read_id(const PLX_DEVICE_KEY *key, const char *file)
@@ -158,11 +171,20 @@ uint32_t PlxPci_DeviceOpen(PLX_DEVICE_KEY *key, PLX_DEVICE_OBJECT *device)
     if (status != ApiSuccess)
         return status;
 
+    int entry = 0;
+    while (entry < 64 && opened[entry])
+        entry++;
+    if (entry == 64)
+        return ApiInsufficientResources;
+
+    char path[4096];
+    device_path(path, sizeof path, &found, "");
+    opened[entry] = strdup(path);
+    device->hDevice = &opened[entry];
     device->key = found;
     for (int i = 0; i < 6; i++) {
-        char path[4096];
         struct stat st;
-        bar_path(path, sizeof path, &found, i);
+        bar_path(path, sizeof path, opened[entry], i);
         device->PciBar[i].Size = stat(path, &st) == 0 ? (uint64_t)st.st_size : 0;
     }
     device->IsValidTag = VALID_TAG;
@@ -171,19 +193,25 @@ uint32_t PlxPci_DeviceOpen(PLX_DEVICE_KEY *key, PLX_DEVICE_OBJECT *device)
 
 uint32_t PlxPci_DeviceClose(PLX_DEVICE_OBJECT *device)
 {
-    return device->IsValidTag == VALID_TAG ? ApiSuccess : ApiInvalidDeviceInfo;
+    char **handle = handle_of(device);
+    if (!handle)
+        return ApiInvalidHandle;
+    free(*handle);
+    *handle = NULL;
+    return ApiSuccess;
 }
 
 /* Opens the resource file of an opened device's used BAR into *fd. */
 static uint32_t open_bar(const PLX_DEVICE_OBJECT *device, uint8_t bar, int *fd)
 {
-    if (device->IsValidTag != VALID_TAG)
-        return ApiInvalidDeviceInfo;
+    char **handle = handle_of(device);
+    if (!handle)
+        return ApiInvalidHandle;
     if (bar >= 6 || device->PciBar[bar].Size == 0)
         return ApiInvalidIndex;
 
     char path[4096];
-    bar_path(path, sizeof path, &device->key, bar);
+    bar_path(path, sizeof path, *handle, bar);
     *fd = open(path, O_RDONLY);
     return *fd < 0 ? ApiNoActiveDriver : ApiSuccess;
 }
@@ -204,26 +232,18 @@ uint32_t PlxPci_PciBarSpaceRead(PLX_DEVICE_OBJECT *device, uint8_t bar, uint32_t
     return status;
 }
 
-/* Maps the BAR's resource file read-only below 4 GB and writes its 32-bit address where buffers[0] points. */
-uint32_t PlxPci_PciBarMap(PLX_DEVICE_OBJECT *device, uint8_t bar, void **buffers)
+/* Maps the BAR's resource file read-only and writes its address to *va. */
+uint32_t PlxPci_PciBarMap(PLX_DEVICE_OBJECT *device, uint8_t bar, void **va)
 {
-    static uintptr_t hint = 0x40000000;
     int fd;
     uint32_t status = open_bar(device, bar, &fd);
     if (status != ApiSuccess)
         return status;
 
-    size_t size = device->PciBar[bar].Size;
-    long page = sysconf(_SC_PAGESIZE);
-    void *address = mmap((void *)hint, size, PROT_READ, MAP_SHARED, fd, 0);
-    hint += (size / page + 2) * page;
+    void *address = mmap(NULL, device->PciBar[bar].Size, PROT_READ, MAP_SHARED, fd, 0);
     close(fd);
     if (address == MAP_FAILED)
         return ApiInsufficientResources;
-    if ((uintptr_t)address >= 0x100000000ull) {
-        munmap(address, size);
-        return ApiInsufficientResources;
-    }
-    *(uint32_t *)buffers[0] = (uint32_t)(uintptr_t)address;
+    *va = address;
     return ApiSuccess;
 }

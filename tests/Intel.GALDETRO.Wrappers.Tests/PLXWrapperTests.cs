@@ -75,11 +75,11 @@ namespace Intel.GALDETRO.Wrappers.Tests
             var device = Open(2);
             var resource0 = File.ReadAllBytes(Path.Combine(Bus, "0000:02:00.0", "resource0"));
 
-            uint address = 0;
+            ulong address = 0;
             Assert.True(plx.PlxPciPciBarMap(device, ref address, 0));
-            Assert.NotEqual(0u, address);
+            Assert.NotEqual(0ul, address);
             var mapped = new byte[resource0.Length];
-            Marshal.Copy((IntPtr)address, mapped, 0, mapped.Length);
+            Marshal.Copy((IntPtr)(long)address, mapped, 0, mapped.Length);
             Assert.Equal(resource0, mapped);
 
             Assert.False(plx.PlxPciPciBarMap(device, ref address, 1));

@@ -121,7 +121,7 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
             public uint IsValidTag;
             public PLX_DEVICE_KEY key;
 
-            public int hDevice;     // Windows driver device handle
+            public IntPtr hDevice;  // Windows driver device handle
         
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
             public PLX_PCI_BAR_PROP[] PciBar;
@@ -322,10 +322,9 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
             }
         }
 
-        public bool PlxPciPciBarMap(PLX_DEVICE_OBJECT Device, ref uint virtualAddress, byte barIndex)
+        public bool PlxPciPciBarMap(PLX_DEVICE_OBJECT Device, ref ulong virtualAddress, byte barIndex)
         {
             uint retval = 0;
-            byte[] loc_buffer = null;
 
             int barCount = 6;
             IntPtr[] ptr = null;
@@ -333,12 +332,6 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
             try
             {
                 ptr = new IntPtr[barCount];
-                for (int i = 0; i < barCount; i++)
-                {
-                    ptr[i] = Marshal.AllocHGlobal(4);
-                }
-
-                loc_buffer = new byte[4];
 
                 switch (osType)
                 {
@@ -353,19 +346,13 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
                 if (retval != (uint)PLX_STATUS.ApiSuccess)
                     return false;
 
-                Marshal.Copy(ptr[0], loc_buffer, 0, loc_buffer.Length);
-                virtualAddress = BitConverter.ToUInt32(loc_buffer, 0);
+                virtualAddress = (ulong)ptr[0].ToInt64();
 
                 return true;
             }
             catch (Exception ex)
             {
                 throw ex;
-            }
-            finally
-            {
-                if(ptr != null)
-                    Marshal.FreeHGlobal(ptr[0]);
             }
         }
 
