@@ -379,9 +379,7 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
             key.VendorId = 0xFFFF;
 
             key.ApiInternal = new uint[2];
-            key.ApiInternal[0] = 0;
             key.ApiInternal[0] = 0xFFFFFFFF;
-            key.ApiInternal[1] = 0;
             key.ApiInternal[1] = 0xFFFFFFFF;
 
             return key;
