@@ -93,7 +93,8 @@ static void bar_path(char *path, size_t size, const char *folder, int bar)
 }
 
 /* The driver's open devices, each the folder of one; a device's handle is the address of its entry. */
-static char *opened[64];
+#define MAX_OPENED 64
+static char *opened[MAX_OPENED];
 
 /* The entry that an opened device object's handle names, or NULL where it names none. */
 static char **handle_of(const PLX_DEVICE_OBJECT *device)
@@ -172,9 +173,9 @@ uint32_t PlxPci_DeviceOpen(PLX_DEVICE_KEY *key, PLX_DEVICE_OBJECT *device)
         return status;
 
     int entry = 0;
-    while (entry < 64 && opened[entry])
+    while (entry < MAX_OPENED && opened[entry])
         entry++;
-    if (entry == 64)
+    if (entry == MAX_OPENED)
         return ApiInsufficientResources;
 
     char path[4096];
